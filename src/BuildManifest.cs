@@ -137,27 +137,27 @@ namespace VixBuilderBusiness
         {
             get
             {
-                string ss;
+                string workingFolder;
                 if (this.config.BuildRepository == RepositoryEnum.ConcurrentVersionsSystem)
                 {
-                    ss = this.config.CvsProjectRoot;
+                    workingFolder = this.config.CvsProjectRoot;
                 }
                 else if (this.config.BuildRepository == RepositoryEnum.TeamFoundationServer)
                 {
                     if (string.IsNullOrEmpty(this.config.TfsWorkspaceWorkingFolder))
                     {
-                        ss = Path.Combine(this.config.TfsRootDirspec, this.TfsRelativeBuildProjectPath);
+                        workingFolder = Path.Combine(this.config.TfsRootDirspec, this.TfsRelativeBuildProjectPath);
                     }
                     else
                     {
-                        ss = this.config.TfsWorkspaceWorkingFolder;
+                        workingFolder = this.config.TfsWorkspaceWorkingFolder;
                     }
                 }
                 else
                 {
                     throw new NotImplementedException("Manifest.WorkspaceWorkingFolder unsupported build repository " + this.config.BuildRepository);
                 }
-                return ss;
+                return workingFolder;
             }
         }
         #endregion
@@ -302,11 +302,11 @@ namespace VixBuilderBusiness
                 // The option value is not trimmed, unlike the other attributes here, so
                 // surrounding spaces make Enum.Parse fail.
                 string webApplicationOptionString = node.Attributes["option"].Value;
-                VixWebApplicationOption vixwebApplicationOption = (VixWebApplicationOption)Enum.Parse(typeof(VixWebApplicationOption), webApplicationOptionString);
+                VixWebApplicationOption vixWebApplicationOption = (VixWebApplicationOption)Enum.Parse(typeof(VixWebApplicationOption), webApplicationOptionString);
                 string useContextFile = node.Attributes["useContextFile"].Value.Trim();
                 // Only the exact lowercase text "true" enables the context file. "True" or "1"
                 // counts as false.
-                VixWebApplication vixWebApp = new VixWebApplication(vixwebApplicationOption
+                VixWebApplication vixWebApp = new VixWebApplication(vixWebApplicationOption
                                               , node.Attributes["path"].Value.Trim()
                                               , node.InnerText.Trim()
                                               , ((useContextFile == "true") ? true : false));
@@ -372,7 +372,7 @@ namespace VixBuilderBusiness
         /// <returns>the interpreted value</returns>
         private string GetSubstituteValue(string str)
         {
-            string s=null;
+            string substituteValue = null;
             // Every percent sign is stripped, so "%tfs%" is parsed as "tfs". An empty "%%" becomes
             // "", which Enum.Parse rejects with an ArgumentException.
             string token = str.Replace("%", "");
@@ -384,31 +384,31 @@ namespace VixBuilderBusiness
                 switch (st)
                 {
                     case SubstitutionType.buildversion:
-                        s = this.FullyQualifiedPatchNumber;
+                        substituteValue = this.FullyQualifiedPatchNumber;
                         break;
                     case SubstitutionType.cvs:
-                        s = config.CvsProjectRoot;
+                        substituteValue = config.CvsProjectRoot;
                         break;
                     case SubstitutionType.tfs:
-                        s = config.TfsRootDirspec;
+                        substituteValue = config.TfsRootDirspec;
                         break;
                     case SubstitutionType.mavenrepo:
-                        s = config.Maven2RepoDirspec;
+                        substituteValue = config.Maven2RepoDirspec;
                         break;
                     case SubstitutionType.payload:
-                        s = config.VixPayloadRootDirspec;
+                        substituteValue = config.VixPayloadRootDirspec;
                         break;
                     case SubstitutionType.tomcat:
-                        s = config.ApacheTomcatDirspec;
+                        substituteValue = config.ApacheTomcatDirspec;
                         break;
                     case SubstitutionType.vss:
-                        s = config.VssRootDirspec;
+                        substituteValue = config.VssRootDirspec;
                         break;
                     case SubstitutionType.jre:
                         // The value is read only from the machine-level environment, so a JRE_HOME
                         // set for the current user or the current process is ignored.
-                        s = System.Environment.GetEnvironmentVariable("JRE_HOME",EnvironmentVariableTarget.Machine);
-                        if (String.IsNullOrEmpty(s))
+                        substituteValue = System.Environment.GetEnvironmentVariable("JRE_HOME",EnvironmentVariableTarget.Machine);
+                        if (String.IsNullOrEmpty(substituteValue))
                             throw new BuildException("JRE_HOME environment variable not defined");
                         break;
                     case SubstitutionType.vixconfig:
@@ -417,25 +417,25 @@ namespace VixBuilderBusiness
                         // token never throws.
                         if (!string.IsNullOrEmpty(this.config.VixConfigDir))
                         {
-                            s = this.config.VixConfigDir;
+                            substituteValue = this.config.VixConfigDir;
                         }
                         else
                         {
-                            s = Environment.GetEnvironmentVariable("vixconfig", EnvironmentVariableTarget.Machine);
-                            if (String.IsNullOrEmpty(s))
-                                s = @"C:\VixConfig";
+                            substituteValue = Environment.GetEnvironmentVariable("vixconfig", EnvironmentVariableTarget.Machine);
+                            if (String.IsNullOrEmpty(substituteValue))
+                                substituteValue = @"C:\VixConfig";
                         }
                         break;
                     case SubstitutionType.workspace:
                         // This can throw NotImplementedException for repositories other than CVS
                         // and TFS. That exception is not an ArgumentException, so it reaches the
                         // caller unwrapped.
-                        s = this.WorkspaceWorkingFolder;
+                        substituteValue = this.WorkspaceWorkingFolder;
                         break;
                     default:
                         throw new BuildException("GetSubstituteValue() - unhandled SubstitutionType " + st);
                 }
-                return s;
+                return substituteValue;
             }
             catch (ArgumentException)
             {
