@@ -173,8 +173,6 @@ namespace VixBuilderBusiness
         {
             List<BuildProject> buildProjects = new List<BuildProject>();
 
-            XmlNode projectsNode = manifest.SelectSingleNode("Build/BuildProjects");
-
             XmlNodeList xmlBuildProjects = manifest.SelectNodes("Build/BuildProjects/BuildProject");
 
             foreach ( XmlNode node in xmlBuildProjects )
@@ -309,7 +307,7 @@ namespace VixBuilderBusiness
                 VixWebApplication vixWebApp = new VixWebApplication(vixWebApplicationOption
                                               , node.Attributes["path"].Value.Trim()
                                               , node.InnerText.Trim()
-                                              , ((useContextFile == "true") ? true : false));
+                                              , (useContextFile == "true"));
                 vixWebApps.Add(vixWebApp);
             }
             return vixWebApps.ToArray();
